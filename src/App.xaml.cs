@@ -1,6 +1,6 @@
 using System;
 using System.Windows;
-using Ralvevex;
+using static DorteBex.Ralvevex;
 
 namespace DorteBex
 {

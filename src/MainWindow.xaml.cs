@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 
 using Microsoft.Win32;
-using Ralvevex;
+using static DorteBex.Ralvevex;
 
 namespace DorteBex
 {

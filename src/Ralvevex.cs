@@ -995,11 +995,28 @@ namespace DorteBex
             POOLSTATUS_AUTH = 1
         }
 
+        public enum RetVal
+        {
+            RV_NSL_USER_AUTHENTICATION_FAILED = -1181,
+            RV_NSL_USER_NOT_AUTHORIZED = -1180,
+            RV_APPSTART_ALREADY_SENT = -1152,
+            RV_PRIVACY_OFF = -1151,
+            RV_CHECK_CREDENTIALS = (int)LicenseStatus.PROD_RALVEVEX_CREDCHECK,
+            RV_OK = 0
+        }
+
+        public enum Status
+        {
+            FALSE = 0,
+            TRUE = 1
+        }
+
         public enum PrivacyValues : short
         {
             OFF = 0,
             ON = 1,
-            NOT_SET = 2
+            NOT_SET = 2,
+            UNINITIALISED = 3
         }
         
         /// <summary>
@@ -1007,6 +1024,12 @@ namespace DorteBex
         /// </summary>
         public enum LicenseStatus
         {
+            [System.ComponentModel.Description("Undefined")]
+            NSL_UNDEFINED = -1000,
+
+            [System.ComponentModel.Description("Maintenance expired")]
+            PROD_MAINT_EXPIRED = 6,
+
             [System.ComponentModel.Description("Normal LTCO")]
             PROD_LTCO_AUTHORIZED = 51,
 

@@ -10,7 +10,7 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Xml;
 using Newtonsoft.Json.Linq;
-using Ralvevex;
+using static DorteBex.Ralvevex;
 
 namespace DorteBex
 {

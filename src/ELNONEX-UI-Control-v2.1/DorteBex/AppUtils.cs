@@ -6,7 +6,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Xml;
-using Ralvevex;
+using static DorteBex.Ralvevex;
 using System.ComponentModel;
 using System.Globalization;
 
