@@ -150,7 +150,7 @@ namespace DorteBex
 
         public static byte[] StringToBytes(string value)
         {
-            return Encoding.UTF8.GetBytes(value ?? "");
+            return Encoding.UTF8.GetBytes((value ?? "") + "\0");
         }
         private static List<LicenseStatus> _licenseAquiredList = new List<LicenseStatus>()
         {
