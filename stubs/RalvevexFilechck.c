@@ -9,7 +9,7 @@
  */
 #include "StubCommon.h"
 
-/* Values of Ralvevex.cs: RetVal, LicenseStatus, FEATSTATUS, POOLSTATUS, PrivacyValues */
+/* Values of Ralvevex.cs: RetVal, LicenseStatus, POOLSTATUS, PrivacyValues */
 #define RV_NSL_USER_NOT_AUTHORIZED -1180
 #define PROD_NO_LICENSES -50
 #define PROD_INVALIDTRIAL -111
