@@ -7,12 +7,10 @@
  */
 #include "StubCommon.h"
 
-static char workDir[1024];
 static int licenseStatus = PROD_PRODINACTIVE;
 
 EXPORT int PSLLibOpen(const char *xmlParams)
 {
-    readParam(xmlParams, "WorkDir", workDir, sizeof workDir);
     return RV_OK;
 }
 

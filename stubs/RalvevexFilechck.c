@@ -44,7 +44,6 @@ static const struct
     { TOKENS_REFUSED, "Consumption tokens refused: there is no licence to check out or consume them" },
 };
 
-static char workDir[1024];
 static char username[256];
 static int licenseStatus = PROD_PRODINACTIVE;
 static short privacy = PRIVACY_NOT_SET;
@@ -73,7 +72,6 @@ static int refuse(int status, int error)
 
 EXPORT int NalpLibOpen(const char *xmlParams)
 {
-    readParam(xmlParams, "WorkDir", workDir, sizeof workDir);
     return RV_OK;
 }
 

@@ -30,20 +30,6 @@ static char *copy(const char *text)
     return result;
 }
 
-static void readParam(const char *xml, const char *tag, char *value, size_t size)
-{
-    char open[64], close[64];
-    const char *start, *end;
-    snprintf(open, sizeof open, "<%s>", tag);
-    snprintf(close, sizeof close, "</%s>", tag);
-    value[0] = '\0';
-    if (xml == NULL || (start = strstr(xml, open)) == NULL)
-        return;
-    start += strlen(open);
-    if ((end = strstr(start, close)) != NULL)
-        snprintf(value, size, "%.*s", (int)(end - start), start);
-}
-
 static void hostName(char *name, size_t size)
 {
 #ifdef _WIN32
