@@ -69,7 +69,7 @@ namespace DorteBex
 
         public static long ToUnixTime(DateTime date)
         {
-            return (int)date.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
+            return (long)date.Subtract(new DateTime(1970, 1, 1)).TotalSeconds;
         }
 
         public static bool LicenseAcquired(LicenseStatus licenseStatus)
@@ -106,9 +106,9 @@ namespace DorteBex
                     ele.InnerText = pair.Value.ToString();
                     element.AppendChild(ele);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    return ex.ToString();
+                    throw;
                 }
             }                        
             return doc.OuterXml;
