@@ -727,7 +727,7 @@ namespace DorteBex
 
         public ConsumptionToken GetTokenInfo(string name)
         {
-            ConsumptionToken ConsumptionToken = new ConsumptionToken()
+            ConsumptionToken consumptionToken = new ConsumptionToken()
             {
                 Name = name
             };
@@ -736,7 +736,7 @@ namespace DorteBex
             var returnValue = _ralvevexLogic.GetTokenInfo(name, ref valueMax, ref valueAmt, ref value);
             if (returnValue == (int)Ralvevex.RetVal.RV_OK)
             {
-                ConsumptionToken = new ConsumptionToken()
+                consumptionToken = new ConsumptionToken()
                 {
                     Name = name,
                     Value = value == (int)Ralvevex.Status.TRUE,
@@ -744,7 +744,7 @@ namespace DorteBex
                     ValueAmt = valueAmt
                 };
             }
-            return ConsumptionToken;
+            return consumptionToken;
         }
 
         /// <summary>
